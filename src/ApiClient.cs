@@ -13,8 +13,9 @@ public sealed class ApiClient
     {
         // The trailing slash on the base address matters: relative paths such as "session" resolve
         // under /api/migrate/, and without the slash they would replace the last segment. The
-        // five-minute timeout covers whole-chunk uploads and downloads.
-        _http = new HttpClient { BaseAddress = new Uri("https://migrate-service.example/api/migrate/"), Timeout = TimeSpan.FromMinutes(5) };
+        // five-minute timeout covers whole-chunk uploads and downloads. ZENLANEX_API points it at
+        // another service, such as the stand-in in stubs/Relay.
+        _http = new HttpClient { BaseAddress = new Uri(Environment.GetEnvironmentVariable("ZENLANEX_API") is { Length: > 0 } api ? api : "https://migrate-service.example/api/migrate/"), Timeout = TimeSpan.FromMinutes(5) };
         // HTTP/1.1 is requested by default and RequestVersionOrLower never upgrades to HTTP/2 or
         // HTTP/3.
         _http.DefaultRequestVersion = System.Net.HttpVersion.Version11;

@@ -141,8 +141,8 @@ public static class AutomationRunner
                 try
                 {
                     MigrationEngine.RestoreCoreFoldersAsync(restoreBundlePath, Log, overwrite,
-                        includeAdditionalFolders: restoreAdditional, runWindowsAppRelink: true,
-                        targetProfilePath: destinationCheck.ProfilePath)
+                        restoreAdditionalToOriginalPaths: restoreAdditional,
+                        targetProfile: destinationCheck.ProfilePath)
                         .GetAwaiter().GetResult();
 
                     // The account is checked again after copying, because the profile registration

@@ -29,7 +29,7 @@ public static class RemoteTransferClient
             int chunks = checked((int)((info.Length + PlainChunkSize - 1L) / PlainChunkSize));
             await api.SetTransferMetaAsync(code, sourceToken, Path.GetFileName(tempZip), info.Length, chunks);
 
-            await using FileStream input = File.OpenRead(tempZip);
+            using FileStream input = File.OpenRead(tempZip);
             var plain = new byte[PlainChunkSize];
             using var aes = new AesGcm(key, TagSize);
             for (int index = 0; index < chunks; index++)
@@ -109,7 +109,7 @@ public static class RemoteTransferClient
         try
         {
             using var aes = new AesGcm(key, TagSize);
-            await using (FileStream output = File.Create(tempZip))
+            using (FileStream output = File.Create(tempZip))
             {
                 for (int index = 0; index < details.Transfer_Chunks; index++)
                 {

@@ -23,3 +23,4 @@ public sealed class SessionDetails
     public int Transfer_Ready { get; set; }
     public int Completed { get; set; }
 }
+public sealed class JoinResponse { public string Token { get; set; } = ""; public string Destination_Public_Key { get; set; } = ""; }
