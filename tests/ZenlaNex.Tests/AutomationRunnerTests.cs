@@ -158,13 +158,15 @@ public sealed class AutomationRunnerTests : IDisposable
         var ana = _env.RegisterProfile("ana");
         var bea = _env.RegisterProfile("bea");
         using (var desktop = Registry.Users.CreateSubKey(ana.Sid + @"\Control Panel\Desktop")) desktop.SetValue("WallPaper", "/pictures/lake.jpg");
+        // The target account's hive is loaded, as it is while that user is signed in.
+        Registry.Users.CreateSubKey(bea.Sid).Dispose();
         try
         {
             var bundle = Bundle(SourceProfile(ana.ProfilePath).Profile);
 
             var (exit, result) = Run("--apply-handoff-settings", bundle, "--target-profile", bea.ProfilePath);
 
-            Assert.Equal(0, exit);
+            Assert.Equal((0, 1), (exit, result.GetProperty("changed").GetInt32()));
             Assert.Equal("none", result.GetProperty("network").GetString());
             using var written = Registry.Users.OpenSubKey(bea.Sid + @"\Control Panel\Desktop");
             Assert.Equal("/pictures/lake.jpg", written?.GetValue("WallPaper"));
@@ -250,7 +252,7 @@ public sealed class AutomationRunnerTests : IDisposable
     }
 
     [Fact]
-    public void RestoreRefusesAnotherAccountAndAManifestThatEscapesTheProfile()
+    public async Task RestoreRefusesAnotherAccountAndAManifestThatEscapesTheProfile()
     {
         _env.StartRelay();
         var (bundle, _) = RestoreCase();
@@ -263,7 +265,7 @@ public sealed class AutomationRunnerTests : IDisposable
         var manifest = InventoryService.LoadManifest(bundle);
         manifest.Folders[0].RestoreRelativePath = Path.Combine("..", "ana");
         InventoryService.SaveManifest(manifest, bundle);
-        var escape = Assert.ThrowsAsync<InvalidDataException>(() => MigrationEngine.RestoreCoreFoldersAsync(bundle, targetProfile: bea.ProfilePath)).GetAwaiter().GetResult();
+        var escape = await Assert.ThrowsAsync<InvalidDataException>(() => MigrationEngine.RestoreCoreFoldersAsync(bundle, targetProfile: bea.ProfilePath));
         Assert.Contains("escaped", escape.Message);
     }
 
@@ -287,8 +289,8 @@ public sealed class AutomationRunnerTests : IDisposable
         var (exit, result) = Run("--self-test");
 
         // Key exchange, encrypted upload and download, payload match, cleanup and the archive
-        // guard passed; the path guard's Windows paths are not paths on Linux.
+        // guard passed; the path guard's Windows paths are not paths on Linux, so it stops there.
         Assert.Equal(1, exit);
-        Assert.Equal("Additional-folder path guard self-test failed.", result.GetProperty("error").GetString());
+        Assert.StartsWith("Additional-folder restore into another source user profile is blocked", result.GetProperty("error").GetString());
     }
 }
