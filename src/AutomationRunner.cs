@@ -556,7 +556,7 @@ public static class AutomationRunner
             && NetworkDriveHandoff.ClassifyReconnectError(85) == "conflict";
     }
 
-    private static string JobIdForBundle(string bundlePath, string installationId)
+    internal static string JobIdForBundle(string bundlePath, string installationId)
     {
         var manifestPath = Path.Combine(bundlePath, "sysazo-manifest.json");
         if (!File.Exists(manifestPath)) throw new FileNotFoundException("Sysazo migration manifest was not found.", manifestPath);

@@ -85,12 +85,12 @@ public sealed partial class MainForm : Form
         _exclusionsLabel.Text = parts.Count == 0 ? "No exclusions configured." : string.Join("  |  ", parts);
     }
 
-    private async Task CreateLocalUserAsync()
+    private async Task CreateLocalUserAsync(string? suggestedName = null)
     {
         // When a manifest is loaded, the source profile name is offered as the default user name.
         // Otherwise the field starts empty.
         var defaultName = _lastRestoreManifest is null ? "" : SourceProfileName(_lastRestoreManifest);
-        var user = PromptText("Create local Windows user",
+        var user = suggestedName ?? PromptText("Create local Windows user",
             _lastRestoreManifest is null
                 ? "Enter the local user name. Windows will prompt separately for the new account password. Sysazo does not store the password."
                 : $"The source package identifies the Windows profile as {defaultName}. Use that name unless you intentionally want a different destination account. Windows will prompt separately for the password. Sysazo does not store it.",
@@ -374,7 +374,8 @@ public sealed partial class MainForm : Form
     {
         try
         {
-            var source = Environment.ProcessPath ?? throw new InvalidOperationException("Cannot locate the running executable.");
+            // The program's own file: under Mono the running process is the mono runtime.
+            var source = typeof(MainForm).Assembly.Location is { Length: > 0 } own ? own : throw new InvalidOperationException("Cannot locate the running executable.");
             var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Melnerix", "ZenlaNex");
             Directory.CreateDirectory(folder);
             var target = Path.Combine(folder, "ZenlaNex.exe");

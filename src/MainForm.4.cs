@@ -56,6 +56,7 @@ public sealed partial class MainForm : Form
             MessageBox.Show("Sysazo could not read the saved printer setup.\n\n" + ex.Message, "Printer setup");
             return;
         }
+        _visualPrinterPlan = plan;
 
         // An empty plan is recorded as a finished "ready" state so the visual summary shows 0 of 0
         // and not "not_run".
@@ -268,10 +269,10 @@ public sealed partial class MainForm : Form
         return new
         {
             total,
-            restorable,
+            automatic = restorable,
             manual,
             included = _visualPrinterPlan is not null,
-            status = _visualPrinterRestore?.Status ?? "not_run",
+            restoreStatus = _visualPrinterRestore?.Status ?? "not_run",
             ready = _visualPrinterRestore?.Ready ?? 0,
             needsAction = _visualPrinterRestore?.NeedsAction ?? 0,
             items = (_visualPrinterRestore?.Items ?? new()).Select(x => new { name = x.Name, status = x.Status, message = x.Message }).ToArray(),

@@ -5,18 +5,18 @@ namespace ZenlaNex;
 
 public sealed partial class MainForm : Form
 {
-    private async Task PushVisualStateAsync()
+    private async Task PushVisualStateAsync(Action<string>? post = null)
     {
         // Returns quietly until the page has signalled it is ready, the WebView2 core exists and
         // the form is still alive, so early or late state pushes are dropped rather than thrown.
-        if (!_visualReady || _visualView?.CoreWebView2 == null || IsDisposed) return;
+        if (post == null && (!_visualReady || _visualView?.CoreWebView2 == null || IsDisposed)) return;
         try
         {
             // Each entry keeps its list position, so the page can send the index back and select
             // the same item in the picker. A null item becomes an empty string.
-            var sourceProfiles = _profilePicker.Items.Cast<object>().Select((item, index) => new { index, text = item?.ToString() ?? "" }).ToArray();
-            var destinationProfiles = _targetProfilePicker.Items.Cast<object>().Select((item, index) => new { index, text = item?.ToString() ?? "" }).ToArray();
-            // This stays null when no scan has run, and the page receives a null inventoryPayload
+            var sourceProfiles = _profilePicker.Items.Cast<object>().Select((item, index) => new { index, label = item?.ToString() ?? "" }).ToArray();
+            var targetProfiles = _targetProfilePicker.Items.Cast<object>().Select((item, index) => new { index, label = item?.ToString() ?? "" }).ToArray();
+            // This stays null when no scan has run, and the page receives a null inventory
             // in that case.
             object inventory = null;
             if (_inventory != null)
@@ -25,7 +25,7 @@ public sealed partial class MainForm : Form
                 // int range.
                 long files = _inventory.Folders.Sum(f => f.Files);
                 long bytes = _inventory.Folders.Sum(f => f.Bytes);
-                inventory = new { computer = _inventory.Computer, profile = _inventory.Profile, files, size = InventoryService.SizeText(bytes), applications = _inventory.Applications.Count, printers = _inventory.Printers.Count, drives = _inventory.NetworkDrives.Count };
+                inventory = new { computer = _inventory.Computer, profile = _inventory.Profile, files, bytesText = InventoryService.SizeText(bytes), apps = _inventory.Applications.Count, printers = _inventory.Printers.Count, drives = _inventory.NetworkDrives.Count };
             }
             var destinationName = "";
             if (_profilePicker.SelectedItem is ProfileCandidate candidate)
@@ -43,28 +43,28 @@ public sealed partial class MainForm : Form
             // a match before there is a source profile to compare against.
             var guardMatches = _lastRestoreManifest != null && _targetProfilePicker.SelectedItem is ProfileCandidate target && DestinationProfileGuard.MatchesSource(target, sourceName);
             var json = JsonSerializer.Serialize(new {
-                role = _visualRole, machine = Environment.MachineName, sourceProfiles, destinationProfiles,
-                sourceIndex = _profilePicker.SelectedIndex, destinationIndex = _targetProfilePicker.SelectedIndex,
-                manualProfileOverride = _visualTargetOverride,
-                sourceCode = _sourceCode.Text, destinationCode = _destCode.Text,
-                destinationSelectedName = destinationName, expectedProfile = sourceName, guardMatches,
-                sourceStatus = _sourceStatus.Text, destinationStatus = _destStatus.Text,
-                sourceProgress = _sourceProgress.Value, destinationProgress = _destProgress.Value,
-                sendEnabled = _sendRemoteButton.Enabled, receiveEnabled = _receiveRemoteButton.Enabled,
-                restoreEnabled = _restoreReceivedButton.Enabled && _restoreReceivedButton.Visible,
-                inventory = _inventoryBox.Text, inventoryPayload = inventory,
-                targetHint = _targetProfileHint.Text, handoff = _handoffStatus.Text, networkHandoff = _networkHandoffStatus.Text,
+                role = _visualRole, machine = Environment.MachineName, sourceProfiles, targetProfiles,
+                selectedSource = _profilePicker.SelectedIndex, selectedTarget = _targetProfilePicker.SelectedIndex,
+                targetOverride = _visualTargetOverride,
+                sourceCode = _sourceCode.Text, destCode = _destCode.Text,
+                selectedSourceUsername = destinationName, sourceUserFromPackage = sourceName, destinationMatchesSource = guardMatches,
+                sourceStatus = _sourceStatus.Text, destStatus = _destStatus.Text,
+                sourceProgress = _sourceProgress.Value, destProgress = _destProgress.Value,
+                sendRemoteEnabled = _sendRemoteButton.Enabled, receiveRemoteEnabled = _receiveRemoteButton.Enabled,
+                restoreReceivedEnabled = _restoreReceivedButton.Enabled && _restoreReceivedButton.Visible,
+                inventoryText = _inventoryBox.Text, inventory,
+                targetHint = _targetProfileHint.Text, handoffStatus = _handoffStatus.Text, networkStatus = _networkHandoffStatus.Text,
                 extraFolders = _extraFoldersLabel.Text, exclusions = _exclusionsLabel.Text,
-                overwrite = _overwriteExisting.Checked, restoreSafeHandoff = _restoreSafeHandoff.Checked, restoreAdditional = _restoreAdditional.Checked, migratePasswords = _visualMigratePasswords, passwordExports = _visualPasswordExports.Keys.OrderBy(x => x).ToArray(),
-                readiness = GetReadinessVisualState(), verification = GetDataVerificationVisualState(), printer = GetPrinterVisualState(), template = GetTemplateVisualState(),
-                currentTemplate = _visualTemplateName, offlineSourcePath = _visualOfflineSourcePath, lastReportPath = _visualLastReportPath,
+                overwriteExisting = _overwriteExisting.Checked, restoreSafeHandoff = _restoreSafeHandoff.Checked, restoreAdditional = _restoreAdditional.Checked, migratePasswords = _visualMigratePasswords, passwordExports = _visualPasswordExports.Keys.OrderBy(x => x).ToArray(),
+                readiness = GetReadinessVisualState(), dataVerification = GetDataVerificationVisualState(), printers = GetPrinterVisualState(), templates = GetTemplateVisualState(),
+                selectedTemplate = _visualTemplateName, offlineSourcePath = _visualOfflineSourcePath, lastReportPath = _visualLastReportPath,
                 entitlement = _entitlementLabel.Text, busyAction = _visualBusyAction,
-                edition = "ZenlaNex 0.10 private preview · proven migration engine"
+                build = "ZenlaNex 0.10 private preview · proven migration engine"
             });
             // The whole state is sent as one JSON message each time, so the page can replace its
             // view from this snapshot alone. Any field renamed here must be renamed in the page
             // script too.
-            _visualView.CoreWebView2.PostWebMessageAsJson(json);
+            (post ?? _visualView!.CoreWebView2.PostWebMessageAsJson)(json);
             // The post itself is synchronous. This await only keeps the method async for its
             // callers.
             await Task.CompletedTask;

@@ -1,4 +1,3 @@
-// TEMPORARY NOTE TO HELPERS (the lead removes it): read /tmp/common_rules.md first.
 using Microsoft.Win32;
 using ZenlaNex.Relay;
 
