@@ -61,7 +61,7 @@ public sealed class AutomationRunnerTests : IDisposable
         var (profile, extra) = SourceProfile(_env.RegisterProfile("ana").ProfilePath);
         var file = Path.Combine(_env.Root, "inventory.json");
 
-        Assert.Equal(0, AutomationRunner.Run(["--inventory", file, "--profile", profile, "--additional", extra, "--exclude-folder", Path.Combine("Documents", "Old"), "--exclude", "*.TMP"]));
+        Assert.Equal(0, AutomationRunner.Run(["--inventory", file, "--profile", profile, "--additional", extra, "--exclude-folder", @"Documents\Old", "--exclude", "*.TMP"]));
 
         var inv = JsonSerializer.Deserialize<MachineInventory>(File.ReadAllText(file))!;
         Assert.True(inv.ProfileAssigned);
@@ -97,7 +97,7 @@ public sealed class AutomationRunnerTests : IDisposable
     {
         var (profile, extra) = SourceProfile(_env.RegisterProfile("ana").ProfilePath);
 
-        var bundle = Bundle(profile, "--additional", extra, "--exclude-folder", Path.Combine("Documents", "Old"), "--exclude", "*.tmp");
+        var bundle = Bundle(profile, "--additional", extra, "--exclude-folder", @"Documents\Old", "--exclude", "*.tmp");
 
         Assert.Equal("quarterly", File.ReadAllText(Path.Combine(bundle, "UserData", "Documents", "report.docx")));
         Assert.True(File.Exists(Path.Combine(bundle, "UserData", "Desktop", "todo.txt")));
