@@ -540,6 +540,14 @@ public sealed partial class MainForm : Form
         plan.RemoteMinutes = (int)Math.Ceiling(plan.Bytes / RemoteBytesPerSecond / 60);
         if (!Directory.Exists(inv.Profile)) plan.Findings.Add("The source profile folder was not found: " + inv.Profile);
         else if (inv.Folders.Count == 0) plan.Findings.Add("No user folders were found in the source profile.");
+        // Once a destination profile is chosen, the data must fit on its drive.
+        if (_targetProfilePicker.SelectedItem is ProfileCandidate destination && Directory.Exists(destination.ProfilePath))
+        {
+            plan.DestinationFreeBytes = new DriveInfo(Path.GetPathRoot(Path.GetFullPath(destination.ProfilePath))!).AvailableFreeSpace;
+            plan.DestinationSpaceKnown = true;
+            plan.DestinationSpaceReady = plan.DestinationFreeBytes >= plan.Bytes;
+            if (!plan.DestinationSpaceReady) plan.Findings.Add($"The destination drive has {InventoryService.SizeText(plan.DestinationFreeBytes)} free; the migration needs {InventoryService.SizeText(plan.Bytes)}.");
+        }
         var blocked = plan.Findings.Count > 0 || (plan.DestinationSpaceKnown && !plan.DestinationSpaceReady);
         if (plan.ReviewApps > 0) plan.Findings.Add($"{plan.ReviewApps:N0} application(s) need reinstalling from the vendor.");
         if (plan.Printers > 0) plan.Findings.Add($"{plan.Printers:N0} printer(s) found; check them on the new PC.");

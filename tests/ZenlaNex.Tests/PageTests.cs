@@ -187,7 +187,7 @@ public sealed class PageTests : IDisposable
     }
 
     [Fact]
-    public void ReadinessScansFirstAndIsBlockedWhenTheProfileHasNoUserFolders() => OnUi(async w =>
+    public void ReadinessScansFirstAndIsBlockedWhenTheDataDoesNotFitOrTheProfileHasNoUserFolders() => OnUi(async w =>
     {
         var ana = WithFiles(_env.RegisterProfile("ana"));
         var empty = _env.RegisterProfile("empty");
@@ -198,6 +198,14 @@ public sealed class PageTests : IDisposable
         Assert.Equal("ready", r.GetProperty("status").GetString());
         Assert.Equal(2, r.GetProperty("files").GetInt64());
         Assert.StartsWith("2 files", r.GetProperty("summary").GetString());
+
+        // A sparse file larger than any disk here: the chosen destination cannot hold the data.
+        using (var huge = File.Create(Path.Combine(ana.ProfilePath, "Documents", "disk.vhdx"))) huge.SetLength(15L << 40);
+        await w.Post($"{{\"action\":\"selectTarget\",\"index\":{w.ProfileIndex(empty.ProfilePath)}}}");
+        await w.Action("scan");
+        r = w.State().GetProperty("readiness");
+        Assert.Equal("blocked", r.GetProperty("status").GetString());
+        Assert.StartsWith("The destination drive has", r.GetProperty("summary").GetString());
 
         await w.Select("selectSource", empty.ProfilePath);
         await w.Action("scan");
