@@ -70,9 +70,10 @@ public sealed partial class RelayServer
         return a;
     }
 
+    // An installation without an allowance has registered no free migration, and the stand-in lets none register.
     private static object Summary(Account a) => new
     {
         used = a.Used, reserved = a.Reserved.Count, remaining = a.Remaining, can_migrate = a.Remaining > 0,
-        paid = false, plan = "free", limit = a.Limit, billing_mode = "stand-in", technician_checkout_url = "", msp_checkout_url = "",
+        paid = false, plan = a.Limit > 0 ? "free" : "unregistered", limit = a.Limit, billing_mode = "stand-in", technician_checkout_url = "", msp_checkout_url = "",
     };
 }

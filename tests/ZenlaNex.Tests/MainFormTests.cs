@@ -129,7 +129,7 @@ public sealed class MainFormTests : IDisposable
         : "";
 
     [Fact]
-    public void Start_lists_profiles_shows_classic_tabs_and_unpaid_plan()
+    public void StartListsProfilesShowsClassicTabsAndUnpaidPlan()
     {
         var alice = _env.RegisterProfile("alice");
         _env.UnassignedProfile("olduser");
@@ -141,11 +141,11 @@ public sealed class MainFormTests : IDisposable
         Assert.Contains(picker.Items.Cast<ProfileCandidate>(), p => p.ProfilePath == alice.ProfilePath && p.Assigned);
         Assert.Contains(picker.Items.Cast<ProfileCandidate>(), p => p.ProfilePath.EndsWith("olduser") && !p.Assigned);
         Assert.Equal(picker.Items.Count, Field<ComboBox>(form, "_targetProfilePicker").Items.Count);
-        Assert.Equal("Plan · Free · 0 migrations remaining lifetime", Field<Label>(form, "_entitlementLabel").Text);
+        Assert.Equal("Plan · activate 1 free migration", Field<Label>(form, "_entitlementLabel").Text);
     }
 
     [Fact]
-    public void Start_without_the_service_says_the_plan_is_unavailable()
+    public void StartWithoutTheServiceSaysThePlanIsUnavailable()
     {
         Environment.SetEnvironmentVariable("ZENLANEX_API", "http://127.0.0.1:9/api/migrate/");
         var form = Open();
@@ -154,7 +154,7 @@ public sealed class MainFormTests : IDisposable
     }
 
     [Fact]
-    public void Plan_dialog_refuses_a_wrong_key_and_an_empty_field_and_saves_nothing()
+    public void PlanDialogRefusesAWrongKeyAndAnEmptyFieldAndSavesNothing()
     {
         _env.StartRelay();
         var form = Open();
@@ -171,7 +171,7 @@ public sealed class MainFormTests : IDisposable
     }
 
     [Fact]
-    public void Install_copies_the_program_assembly_not_the_runtime()
+    public void InstallCopiesTheProgramAssemblyNotTheRuntime()
     {
         var form = Open();
         ClickAndWait(form, "Install for this user", () => Messages.Any(m => m.StartsWith("Installed")));
@@ -183,18 +183,18 @@ public sealed class MainFormTests : IDisposable
     }
 
     [Fact]
-    public void Create_migration_stops_at_the_licence_check_without_a_session()
+    public void CreateMigrationStopsAtTheLicenceCheckWithoutASession()
     {
         _env.StartRelay();
         var form = Open();
-        AnswerMessage("no migration allowance", DialogResult.No);
+        Step(f => f.Text.Contains("Plan / license"), f => Click(f, "Close"));
         ClickAndWait(form, "Create migration", () => _steps.Count == 0);
         Assert.Equal("", Field<string>(form, "_destinationCode"));
         Assert.Equal("Not created", Field<Label>(form, "_destCode").Text);
     }
 
     [Fact]
-    public void Extra_folders_are_added_once_and_cleared()
+    public void ExtraFoldersAreAddedOnceAndCleared()
     {
         var form = Open();
         var extra = Directory.CreateDirectory(Path.Combine(_env.Root, "Projects")).FullName;
@@ -208,7 +208,7 @@ public sealed class MainFormTests : IDisposable
     }
 
     [Fact]
-    public void Exclusions_refuse_traversal_and_paths_then_clear()
+    public void ExclusionsRefuseTraversalAndPathsThenClear()
     {
         var form = Open();
         AnswerPrompt("Exclude profile folder", @"..\Secrets");
@@ -225,7 +225,7 @@ public sealed class MainFormTests : IDisposable
     }
 
     [Fact]
-    public void Scan_fills_inventory_with_real_counts_honouring_exclusions()
+    public void ScanFillsInventoryWithRealCountsHonouringExclusions()
     {
         var alice = _env.RegisterProfile("alice");
         TestEnvironment.WriteFile(Path.Combine(alice.ProfilePath, "Documents", "a.txt"), "12345");
@@ -243,7 +243,7 @@ public sealed class MainFormTests : IDisposable
     }
 
     [Fact]
-    public void Readiness_is_blocked_without_the_profile_and_asks_review_for_unknown_apps()
+    public void ReadinessIsBlockedWithoutTheProfileAndAsksReviewForUnknownApps()
     {
         var form = Open();
         SetField(form, "_inventory", new MachineInventory { Profile = Path.Combine(_env.Root, "missing"), ProfileAssigned = true });
@@ -266,7 +266,7 @@ public sealed class MainFormTests : IDisposable
     }
 
     [Fact]
-    public void Create_bundle_writes_manifest_and_files_to_the_chosen_folder()
+    public void CreateBundleWritesManifestAndFilesToTheChosenFolder()
     {
         var alice = _env.RegisterProfile("alice");
         TestEnvironment.WriteFile(Path.Combine(alice.ProfilePath, "Documents", "a.txt"), "alice data");
@@ -281,7 +281,7 @@ public sealed class MainFormTests : IDisposable
     }
 
     [Fact]
-    public void Restore_local_bundle_stops_at_the_entitlement_check_while_unpaid()
+    public void RestoreLocalBundleStopsAtTheEntitlementCheckWhileUnpaid()
     {
         var relay = _env.StartRelay();
         var bundle = Bundle(OldProfile("dave"));
@@ -295,7 +295,7 @@ public sealed class MainFormTests : IDisposable
     }
 
     [Fact]
-    public void Restore_refuses_an_unapproved_account_remap()
+    public void RestoreRefusesAnUnapprovedAccountRemap()
     {
         _env.StartRelay();
         var bundle = Bundle(OldProfile("erin"));
@@ -310,7 +310,7 @@ public sealed class MainFormTests : IDisposable
     }
 
     [Fact]
-    public void Refresh_destination_profiles_lists_a_profile_created_later()
+    public void RefreshDestinationProfilesListsAProfileCreatedLater()
     {
         var form = Open();
         var later = _env.RegisterProfile("later");
@@ -318,7 +318,7 @@ public sealed class MainFormTests : IDisposable
     }
 
     [Fact]
-    public void Verify_user_handoff_and_mapped_drives_report_on_the_received_bundle()
+    public void VerifyUserHandoffAndMappedDrivesReportOnTheReceivedBundle()
     {
         var bundle = Bundle(OldProfile("gina"));
         _env.RegisterProfile("gina");
@@ -331,7 +331,7 @@ public sealed class MainFormTests : IDisposable
     }
 
     [Fact]
-    public void Create_local_user_runs_the_account_step_for_the_source_user()
+    public void CreateLocalUserRunsTheAccountStepForTheSourceUser()
     {
         var form = Open();
         Call(form, "LoadReceivedBundle", Bundle(OldProfile("hank")));
@@ -342,7 +342,7 @@ public sealed class MainFormTests : IDisposable
     }
 
     [Fact]
-    public void Rename_pc_uses_the_source_computer_name()
+    public void RenamePcUsesTheSourceComputerName()
     {
         var form = Open();
         var manifest = new MachineInventory { Computer = "OLD-PC-7", Profile = "/x/ivy" };
@@ -353,7 +353,7 @@ public sealed class MainFormTests : IDisposable
     }
 
     [Fact]
-    public void Join_domain_refuses_an_invalid_name_and_joins_a_valid_one()
+    public void JoinDomainRefusesAnInvalidNameAndJoinsAValidOne()
     {
         var form = Open();
         AnswerPrompt("Join Active Directory domain", "bad domain!");
@@ -367,7 +367,7 @@ public sealed class MainFormTests : IDisposable
     }
 
     [Fact]
-    public void About_opens_the_product_page()
+    public void AboutOpensTheProductPage()
     {
         // Mono opens a URL with xdg-open from PATH; this one records what it was given.
         var bin = Directory.CreateDirectory(Path.Combine(_env.Root, "bin")).FullName;
@@ -386,7 +386,7 @@ public sealed class MainFormTests : IDisposable
     }
 
     [Fact]
-    public void Pair_send_receive_and_restore_move_a_bundle_between_two_windows()
+    public void PairSendReceiveAndRestoreMoveABundleBetweenTwoWindows()
     {
         var relay = _env.StartRelay();
         relay.GrantAllowance(InstallIdentity.GetId(), 1);
