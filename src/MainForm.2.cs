@@ -36,6 +36,8 @@ namespace ZenlaNex
             _sourceStatus = Muted("Choose the source Windows profile, scan it, then pair to the new PC.");
             _sourceProgress = Progress();
             _profilePicker = new ComboBox { Width = 340, DropDownStyle = ComboBoxStyle.DropDownList };
+            // A scan belongs to the profile it was made of; another choice is scanned again.
+            _profilePicker.SelectedIndexChanged += (_, _) => _inventory = null;
             // Disabled until a source package has been received; see the hint text set alongside
             // it.
             _targetProfilePicker = new ComboBox { Width = 340, DropDownStyle = ComboBoxStyle.DropDownList, Enabled = false };
@@ -146,11 +148,11 @@ namespace ZenlaNex
             var card=NewCard(true); var s=Stack(true); s.Controls.Add(Kicker("SOURCE / OLD PC")); s.Controls.Add(Heading("Choose. Scan. Pair. Move.")); s.Controls.Add(Muted("Select the Windows profile to migrate. Assigned profiles come from Windows ProfileList; orphaned C:\\Users folders are shown as unassigned."));
             s.Controls.Add(Kicker("SOURCE PROFILE")); s.Controls.Add(_profilePicker);
             var addFolder=Button("Add extra folder", (_,__)=>AddExtraFolder(), primary:true);
-            var clearFolders=Button("Clear extra folders", (_,__)=>{_additionalFolders.Clear(); _extraFoldersLabel.Text="No extra folders selected.";}, primary:true);
+            var clearFolders=Button("Clear extra folders", (_,__)=>{_additionalFolders.Clear(); _extraFoldersLabel.Text="No extra folders selected."; _inventory=null;}, primary:true);
             s.Controls.Add(addFolder); s.Controls.Add(clearFolders); s.Controls.Add(_extraFoldersLabel);
             var excludeFolder=Button("Exclude profile folder…", (_,__)=>AddExcludedFolder(), primary:true);
             var excludePattern=Button("Exclude file pattern…", (_,__)=>AddExcludedFilePattern(), primary:true);
-            var clearExclusions=Button("Clear exclusions", (_,__)=>{_excludedFolders.Clear(); _excludedFilePatterns.Clear(); RefreshExclusionsLabel();}, primary:true);
+            var clearExclusions=Button("Clear exclusions", (_,__)=>{_excludedFolders.Clear(); _excludedFilePatterns.Clear(); RefreshExclusionsLabel(); _inventory=null;}, primary:true);
             s.Controls.Add(excludeFolder); s.Controls.Add(excludePattern); s.Controls.Add(clearExclusions); s.Controls.Add(_exclusionsLabel);
             s.Controls.Add(Spacer(8)); s.Controls.Add(Kicker("MIGRATION CODE")); s.Controls.Add(_sourceCode);
             var scan=Button("1 · Scan selected profile", async (_,__)=>await ScanAsync(), primary:false);

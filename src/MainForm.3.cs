@@ -381,7 +381,15 @@ public sealed partial class MainForm : Form
             var target = Path.Combine(folder, "ZenlaNex.exe");
             // Skips the copy when running from the install location already, because copying a
             // file onto itself would fail.
-            if (!Path.GetFullPath(source).Equals(Path.GetFullPath(target), StringComparison.OrdinalIgnoreCase)) File.Copy(source, target, true);
+            if (!Path.GetFullPath(source).Equals(Path.GetFullPath(target), StringComparison.OrdinalIgnoreCase))
+            {
+                File.Copy(source, target, true);
+                // The program starts from its folder: its config, and the assemblies and native
+                // libraries beside it, go along.
+                if (File.Exists(source + ".config")) File.Copy(source + ".config", target + ".config", true);
+                foreach (var file in Directory.GetFiles(Path.GetDirectoryName(source)!, "*.dll").Concat(Directory.GetFiles(Path.GetDirectoryName(source)!, "*.so")))
+                    File.Copy(file, Path.Combine(folder, Path.GetFileName(file)), true);
+            }
             var startMenuLauncherPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "ZenlaNex.cmd");
             // The Start menu entry is a small batch file that starts the installed copy. It is
             // overwritten on every install.

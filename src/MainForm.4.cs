@@ -367,7 +367,7 @@ public sealed partial class MainForm : Form
         return Path.Combine(folder, "migration-templates.json");
     }
 
-    private void ApplyMigrationTemplate(string? name)
+    private async Task ApplyMigrationTemplateAsync(string? name)
     {
         // A null name or an unknown name leaves every current setting as it was.
         var template = MigrationTemplates().FirstOrDefault(x => x.Name.Equals(name ?? "", StringComparison.OrdinalIgnoreCase));
@@ -384,15 +384,9 @@ public sealed partial class MainForm : Form
         _excludedFilePatterns.Clear();
         _excludedFilePatterns.AddRange(template.ExcludedFilePatterns ?? []);
         RefreshExclusionsLabel();
-        // Exclusions are copied into the inventory only when one exists, and the browser assets
-        // and readiness are then rebuilt so they follow the new exclusions.
-        if (_inventory is not null)
-        {
-            _inventory.ExcludedFolders = _excludedFolders.ToList();
-            _inventory.ExcludedFilePatterns = _excludedFilePatterns.ToList();
-            PrepareBrowserHandoffAssets();
-            RefreshReadinessFromInventory();
-        }
+        // An existing scan is made again with the new exclusions, so its counts, the browser
+        // assets and readiness follow them.
+        if (_inventory is not null) await ScanAsync();
         _sourceStatus.Text = $"Applied migration template: {template.Name}.";
     }
 

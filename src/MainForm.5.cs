@@ -46,7 +46,7 @@ public sealed partial class MainForm : Form
                 role = _visualRole, machine = Environment.MachineName, sourceProfiles, targetProfiles,
                 selectedSource = _profilePicker.SelectedIndex, selectedTarget = _targetProfilePicker.SelectedIndex,
                 targetOverride = _visualTargetOverride,
-                sourceCode = _sourceCode.Text, destCode = _destCode.Text,
+                sourceCode = _sourceCode.Text, destCode = _destinationCode,
                 selectedSourceUsername = destinationName, sourceUserFromPackage = sourceName, destinationMatchesSource = guardMatches,
                 sourceStatus = _sourceStatus.Text, destStatus = _destStatus.Text,
                 sourceProgress = _sourceProgress.Value, destProgress = _destProgress.Value,

@@ -513,7 +513,9 @@ public sealed partial class MainForm : Form
     {
         if (SystemApps.Any(s => name.StartsWith(s, StringComparison.OrdinalIgnoreCase)))
             return new AppRehydrationItem { Name = name, Status = "system", Note = "Part of Windows or installed with it." };
-        var known = KnownApps.FirstOrDefault(k => name.StartsWith(k.Match, StringComparison.OrdinalIgnoreCase));
+        // A known app is its product name alone or followed by an edition or version: "Zoom
+        // Workplace" is Zoom, "ZoomIt" is not.
+        var known = KnownApps.FirstOrDefault(k => (name + " ").StartsWith(k.Match + " ", StringComparison.OrdinalIgnoreCase));
         return known.WingetId != null
             ? new AppRehydrationItem { Name = name, Status = "auto", WingetId = known.WingetId, Note = "Can be reinstalled automatically." }
             : new AppRehydrationItem { Name = name, Status = "review", Note = "Reinstall from the vendor; licences and sign-ins do not move." };

@@ -23,11 +23,13 @@ public sealed partial class MainForm : Form
                 _visualRole = VisualText(message, "role") == "source" ? "source" : "destination";
                 break;
             case "selectSource":
-                // A live profile picked here replaces one chosen from an offline drive.
+                // A live profile picked here replaces one chosen from an offline drive, and its
+                // scan.
                 if (VisualIndex(message, _profilePicker.Items.Count) is int source)
                 {
                     _profilePicker.SelectedIndex = source;
                     _visualOfflineSourcePath = "";
+                    _inventory = null;
                 }
                 break;
             case "selectTarget":
@@ -55,7 +57,7 @@ public sealed partial class MainForm : Form
                 }
                 break;
             case "applyTemplate":
-                ApplyMigrationTemplate(VisualText(message, "name"));
+                await ApplyMigrationTemplateAsync(VisualText(message, "name"));
                 break;
             default:
                 if (action.Length == 0) return;
@@ -105,10 +107,10 @@ public sealed partial class MainForm : Form
             case "installUser": await InstallForUserAsync(); break;
             case "showPlan": await ShowPlanAsync(); break;
             case "addExtra": AddExtraFolder(); break;
-            case "clearExtra": _additionalFolders.Clear(); _extraFoldersLabel.Text = "No extra folders selected."; break;
+            case "clearExtra": _additionalFolders.Clear(); _extraFoldersLabel.Text = "No extra folders selected."; _inventory = null; break;
             case "excludeFolder": AddExcludedFolder(); break;
             case "excludePattern": AddExcludedFilePattern(); break;
-            case "clearExclusions": _excludedFolders.Clear(); _excludedFilePatterns.Clear(); RefreshExclusionsLabel(); break;
+            case "clearExclusions": _excludedFolders.Clear(); _excludedFilePatterns.Clear(); RefreshExclusionsLabel(); _inventory = null; break;
             case "refreshProfiles": LoadProfiles(); break;
             case "saveTemplate": SaveMigrationTemplateInteractive(); break;
             case "restorePrinters": await RestorePrintersAsync(); break;
@@ -228,9 +230,9 @@ public sealed partial class MainForm : Form
     }
 
     /// <summary>
-    /// Compares the file count of each profile folder in the restore manifest with the same
-    /// folder in the restored profile. Merge mode keeps files the new PC already had, so more files
-    /// than expected still pass; fewer mean something did not arrive.
+    /// Compares the file count and size of each profile folder in the restore manifest with the
+    /// same folder in the restored profile. Merge mode keeps files the new PC already had, so more
+    /// than expected still passes; fewer files or bytes mean something did not arrive.
     /// </summary>
     private void VerifyMigratedData()
     {
@@ -246,8 +248,10 @@ public sealed partial class MainForm : Form
             var path = Path.Combine(target.ProfilePath, folder.RestoreRelativePath);
             var files = Directory.Exists(path) ? new DirectoryInfo(path).GetFiles("*", SearchOption.AllDirectories) : [];
             var item = new DataVerificationItem { Name = folder.Name, ExpectedFiles = folder.Files, ExpectedBytes = folder.Bytes, ActualFiles = files.Length, ActualBytes = files.Sum(f => f.Length) };
-            item.Passed = item.ActualFiles >= item.ExpectedFiles;
-            item.Message = item.Passed ? $"{item.ActualFiles:N0} files present." : $"{item.ExpectedFiles - item.ActualFiles:N0} of {item.ExpectedFiles:N0} files are missing.";
+            item.Passed = item.ActualFiles >= item.ExpectedFiles && item.ActualBytes >= item.ExpectedBytes;
+            item.Message = item.Passed ? $"{item.ActualFiles:N0} files present."
+                : item.ActualFiles < item.ExpectedFiles ? $"{item.ExpectedFiles - item.ActualFiles:N0} of {item.ExpectedFiles:N0} files are missing."
+                : $"{InventoryService.SizeText(item.ExpectedBytes - item.ActualBytes)} of {InventoryService.SizeText(item.ExpectedBytes)} are missing.";
             summary.Items.Add(item);
         }
         summary.Checked = summary.Items.Count;

@@ -171,8 +171,9 @@ public sealed class MainFormTests : IDisposable
     }
 
     [Fact]
-    public void InstallCopiesTheProgramAssemblyNotTheRuntime()
+    public void InstallCopiesTheProgramAssemblyNotTheRuntimeAndTheCopyStarts()
     {
+        _env.RegisterProfile("alice");
         var form = Open();
         ClickAndWait(form, "Install for this user", () => Messages.Any(m => m.StartsWith("Installed")));
         var installed = Path.Combine(_env.Root, "AppData", "Melnerix", "ZenlaNex", "ZenlaNex.exe");
@@ -180,6 +181,14 @@ public sealed class MainFormTests : IDisposable
         Assert.StartsWith("Installed for ", Field<Label>(form, "_buildLabel").Text);
         // Mono has no Start-menu folder, so the launcher lands in the working folder.
         File.Delete("ZenlaNex.cmd");
+
+        // The installed copy runs on its own, from its own folder.
+        var result = Path.Combine(_env.Root, "profiles.json");
+        using var run = Process.Start(new ProcessStartInfo("mono", $"\"{installed}\" --list-profiles \"{result}\"") { UseShellExecute = false, RedirectStandardError = true })!;
+        var errors = run.StandardError.ReadToEnd();
+        run.WaitForExit();
+        Assert.True(run.ExitCode == 0, errors);
+        Assert.Contains("alice", File.ReadAllText(result));
     }
 
     [Fact]
@@ -252,14 +261,15 @@ public sealed class MainFormTests : IDisposable
         var old = OldProfile("carol");
         var inv = InventoryService.Scan(new ProfileCandidate { ProfilePath = old, DisplayName = "carol", Assigned = true });
         inv.ProfileAssigned = true;
-        inv.Applications = ["Google Chrome", "Microsoft Edge"];
+        inv.Applications = ["Google Chrome", "Zoom Workplace", "Microsoft Edge"];
         SetField(form, "_inventory", inv);
         Call(form, "RefreshReadinessFromInventory");
         var ready = Call(form, "GetReadinessVisualState")!.ToString();
         Assert.Contains("status = ready,", ready);
-        Assert.Contains("autoApps = 1, reviewApps = 0", ready);
+        Assert.Contains("autoApps = 2, reviewApps = 0", ready);
         Assert.Contains("localMinutes = 1, remoteMinutes = 1", ready);
-        inv.Applications.Add("Contoso Ledger");
+        // A known app matches its own product name only: ZoomIt is not Zoom.
+        inv.Applications.Add("ZoomIt 8.01");
         Call(form, "RefreshReadinessFromInventory");
         Assert.Contains("status = ready_with_review", Call(form, "GetReadinessVisualState")!.ToString());
         Assert.True((bool)Call(form, "RunPrinterHandoffQa")!);
@@ -278,6 +288,41 @@ public sealed class MainFormTests : IDisposable
         var bundle = Directory.GetDirectories(output, "Sysazo-Migration-*").Single();
         Assert.Equal("alice data", File.ReadAllText(Path.Combine(bundle, "UserData", "Documents", "a.txt")));
         Assert.Equal(alice.ProfilePath, InventoryService.LoadManifest(bundle).Profile);
+    }
+
+    [Fact]
+    public void ABundleAfterClearingOrChoosingAnotherProfilePacksWhatIsNowChosen()
+    {
+        var alice = _env.RegisterProfile("alice");
+        TestEnvironment.WriteFile(Path.Combine(alice.ProfilePath, "Documents", "a.txt"), "alice data");
+        TestEnvironment.WriteFile(Path.Combine(alice.ProfilePath, "Desktop", "disc.iso"), "iso");
+        var bob = _env.RegisterProfile("bob");
+        TestEnvironment.WriteFile(Path.Combine(bob.ProfilePath, "Documents", "b.txt"), "bob data");
+        var extra = Path.GetDirectoryName(TestEnvironment.WriteFile(Path.Combine(_env.Root, "Projects", "plan.md"), "plan"))!;
+        var form = Open();
+        var picker = Field<ComboBox>(form, "_profilePicker");
+        picker.SelectedItem = picker.Items.Cast<ProfileCandidate>().Single(p => p.Sid == alice.Sid);
+        Field<List<string>>(form, "_additionalFolders").Add(extra);
+        Field<List<string>>(form, "_excludedFilePatterns").Add("*.iso");
+        ClickAndWait(form, "1 · Scan selected profile", () => Field<MachineInventory>(form, "_inventory") != null);
+
+        string BundleAfter(string step, Action change)
+        {
+            change();
+            var output = Directory.CreateDirectory(Path.Combine(_env.Root, step)).FullName;
+            AnswerFolder(output);
+            var before = Messages.Count;
+            ClickAndWait(form, "3 · Create local / network bundle", () => Messages.Skip(before).Any(m => m.StartsWith("Migration bundle created")));
+            return Directory.GetDirectories(output, "Sysazo-Migration-*").Single();
+        }
+
+        var bundle = BundleAfter("NoExtra", () => ClickAndWait(form, "Clear extra folders", () => Field<List<string>>(form, "_additionalFolders").Count == 0));
+        Assert.False(Directory.Exists(Path.Combine(bundle, "Additional")));
+        bundle = BundleAfter("NoExclusions", () => ClickAndWait(form, "Clear exclusions", () => Field<List<string>>(form, "_excludedFilePatterns").Count == 0));
+        Assert.True(File.Exists(Path.Combine(bundle, "UserData", "Desktop", "disc.iso")));
+        bundle = BundleAfter("Bob", () => picker.SelectedItem = picker.Items.Cast<ProfileCandidate>().Single(p => p.Sid == bob.Sid));
+        Assert.Equal(bob.ProfilePath, InventoryService.LoadManifest(bundle).Profile);
+        Assert.Equal("bob data", File.ReadAllText(Path.Combine(bundle, "UserData", "Documents", "b.txt")));
     }
 
     [Fact]
@@ -397,6 +442,9 @@ public sealed class MainFormTests : IDisposable
         ClickAndWait(destination, "Create migration", () => Field<string>(destination, "_destinationCode").Length > 0);
         var code = Field<string>(destination, "_destinationCode");
         Assert.Equal(code, Field<Label>(destination, "_destCode").Text);
+        var state = "";
+        ((Task)Call(destination, "PushVisualStateAsync", new Action<string>(s => state = s))!).Wait();
+        Assert.Contains($"\"destCode\":\"{code}\"", state);
 
         SetField(source, "_visualOfflineSourcePath", old);
         Field<TextBox>(source, "_sourceCode").Text = code.ToLowerInvariant();

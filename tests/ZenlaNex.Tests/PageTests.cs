@@ -64,13 +64,21 @@ public sealed class PageTests : IDisposable
             if (button != null) button.PerformClick(); else dialog.Close();
         }
 
-        /// <summary>Answers a folder or file dialog with a path, through its own OK / Open button.</summary>
+        /// <summary>
+        /// Answers a folder or file dialog with a path, through its own OK / Open button. A file
+        /// dialog is first taken to the file's folder, as a person would type it: Mono opens it in
+        /// the folder it remembers, and one that is gone stops the Open button with a message.
+        /// </summary>
         public static void Choose(Form dialog, string path)
         {
-            var owner = dialog.GetType().GetField("owner", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(dialog);
-            if (owner is FolderBrowserDialog folder) { folder.SelectedPath = path; Click(dialog, "OK"); return; }
-            Field<ComboBox>(owner!, "fileNameComboBox").Text = path;
-            Field<Button>(owner!, "openSaveButton").PerformClick();
+            var owner = dialog.GetType().GetField("owner", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(dialog);
+            // A message box met on the way is recorded and answered, so no run waits for a person.
+            if (owner is not FileDialog) { if (owner is FolderBrowserDialog folder) folder.SelectedPath = path; Click(dialog, "OK"); return; }
+            foreach (var text in new[] { Path.GetDirectoryName(path)!, path })
+            {
+                Field<ComboBox>(owner, "fileNameComboBox").Text = text;
+                Field<Button>(owner, "openSaveButton").PerformClick();
+            }
         }
 
         private static T Field<T>(object owner, string name) => (T)typeof(FileDialog).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(owner)!;
@@ -170,6 +178,8 @@ public sealed class PageTests : IDisposable
         Assert.True(s.GetProperty("overwriteExisting").GetBoolean() && s.GetProperty("restoreAdditional").GetBoolean() && s.GetProperty("migratePasswords").GetBoolean());
         Assert.False(s.GetProperty("restoreSafeHandoff").GetBoolean());
         Assert.Equal("", s.GetProperty("busyAction").GetString());
+        // No migration is created yet, so the page starts the new PC at creating one.
+        Assert.Equal("", s.GetProperty("destCode").GetString());
 
         // Automatic again: the page shows the automatic choice while the index stays.
         await w.Post("{\"action\":\"clearTarget\"}");
@@ -216,10 +226,38 @@ public sealed class PageTests : IDisposable
     });
 
     [Fact]
+    public void ReadinessAfterClearingOrChoosingAnotherSourceScansWhatIsNowChosen() => OnUi(async w =>
+    {
+        var ana = WithFiles(_env.RegisterProfile("ana"));
+        TestEnvironment.WriteFile(Path.Combine(ana.ProfilePath, "Documents", "draft.tmp"), "draft");
+        var ben = _env.RegisterProfile("ben");
+        TestEnvironment.WriteFile(Path.Combine(ben.ProfilePath, "Documents", "b.txt"), "ben");
+        w.Get<List<string>>("_additionalFolders").Add(Path.GetDirectoryName(TestEnvironment.WriteFile(Path.Combine(_env.Root, "Projects", "plan.md"), "plan"))!);
+        w.Get<List<string>>("_excludedFilePatterns").Add("*.tmp");
+        await w.Action("refreshProfiles");
+        await w.Select("selectSource", ana.ProfilePath);
+        await w.Action("scan");
+        long Files() => w.State().GetProperty("readiness").GetProperty("files").GetInt64();
+        Assert.Equal(3, Files());
+
+        foreach (var (action, files) in new[] { ("clearExtra", 2), ("clearExclusions", 3) })
+        {
+            await w.Action(action);
+            await w.Action("readiness");
+            Assert.Equal(files, Files());
+        }
+        await w.Select("selectSource", ben.ProfilePath);
+        await w.Action("readiness");
+        Assert.Equal((1, ben.ProfilePath), (Files(), w.State().GetProperty("inventory").GetProperty("profile").GetString()));
+    });
+
+    [Fact]
     public void VerifyDataPassesAfterARestoreAndNeedsACheckOnceAFileIsGone() => OnUi(async w =>
     {
         var ana = WithFiles(_env.RegisterProfile("ana"));
         var target = _env.RegisterProfile("ana.new");
+        // A file the new PC already had: merge keeps it beside the moved ones.
+        TestEnvironment.WriteFile(Path.Combine(target.ProfilePath, "Documents", "already-here.txt"), "x");
         var bundle = await MigrationEngine.CreateBundleAsync(InventoryService.Scan(ana), Path.Combine(_env.Root, "out"));
         await MigrationEngine.RestoreCoreFoldersAsync(bundle, restoreSafeHandoff: false, targetProfile: target.ProfilePath);
         w.Set("_lastRestoreManifest", InventoryService.LoadManifest(bundle));
@@ -230,8 +268,8 @@ public sealed class PageTests : IDisposable
         var v = w.State().GetProperty("dataVerification");
         Assert.Equal(("verified", 100), (v.GetProperty("status").GetString(), v.GetProperty("score").GetInt32()));
 
-        // One of the two folders lost its file: half the folders pass.
-        File.Delete(Path.Combine(target.ProfilePath, "Desktop", "todo.txt"));
+        // Documents lost its moved file; the file it already had keeps the count: half the folders pass.
+        File.Delete(Path.Combine(target.ProfilePath, "Documents", "report.docx"));
         await w.Action("verifyData");
         v = w.State().GetProperty("dataVerification");
         Assert.Equal(("check_needed", 50), (v.GetProperty("status").GetString(), v.GetProperty("score").GetInt32()));
@@ -256,8 +294,17 @@ public sealed class PageTests : IDisposable
     [Fact]
     public void TemplatesAreAppliedAndSavedWhileTheActionShowsAsBusy() => OnUi(async w =>
     {
+        var ana = WithFiles(_env.RegisterProfile("ana"));
+        TestEnvironment.WriteFile(Path.Combine(ana.ProfilePath, "Documents", "draft.tmp"), "draft");
+        await w.Action("refreshProfiles");
+        await w.Select("selectSource", ana.ProfilePath);
+        await w.Action("scan");
+        // Readiness follows the exclusions a template sets: Recommended leaves *.tmp behind.
+        await w.Post("{\"action\":\"applyTemplate\",\"name\":\"Recommended\"}");
+        Assert.Equal(2, w.State().GetProperty("readiness").GetProperty("files").GetInt64());
         await w.Post("{\"action\":\"applyTemplate\",\"name\":\"Files only\"}");
         var s = w.State();
+        Assert.Equal(3, s.GetProperty("readiness").GetProperty("files").GetInt64());
         Assert.Equal("Files only", s.GetProperty("selectedTemplate").GetString());
         Assert.False(s.GetProperty("restoreSafeHandoff").GetBoolean() || s.GetProperty("restoreAdditional").GetBoolean());
 

@@ -6,8 +6,8 @@ using ZenlaNex.Relay;
 namespace ZenlaNex.Tests;
 
 /// <summary>
-/// What the tests share: the stand-ins on PATH, Windows profiles registered in Mono's registry
-/// (removed again on Dispose), and the relay stand-in hosted in-process.
+/// What the tests share: the stand-ins on PATH, Windows profiles registered in this run's own
+/// Mono registry (removed again on Dispose), and the relay stand-in hosted in-process.
 /// </summary>
 public sealed class TestEnvironment : IDisposable
 {
@@ -23,6 +23,13 @@ public sealed class TestEnvironment : IDisposable
 
     static TestEnvironment()
     {
+        // Mono keeps HKLM and HKU in files that every process of the machine shares; this run gets
+        // a registry of its own, so a key that a killed run left behind is never seen.
+        var registry = Path.Combine(Path.GetTempPath(), "zenlanex-tests", "registry-" + Guid.NewGuid().ToString("N"));
+        Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", registry);
+        EventHandler remove = (_, _) => { try { Directory.Delete(registry, true); } catch { } };
+        AppDomain.CurrentDomain.DomainUnload += remove;
+        AppDomain.CurrentDomain.ProcessExit += remove;
         var bin = Path.Combine(RepoRoot, "stubs", "bin");
         var path = Environment.GetEnvironmentVariable("PATH") ?? "";
         if (!path.Split(Path.PathSeparator).Contains(bin)) Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path);
