@@ -228,14 +228,12 @@ public sealed class PageTests : IDisposable
     [Fact]
     public void ReadinessAfterClearingOrChoosingAnotherSourceScansWhatIsNowChosen() => OnUi(async w =>
     {
-        var ana = WithFiles(_env.RegisterProfile("ana"));
-        TestEnvironment.WriteFile(Path.Combine(ana.ProfilePath, "Documents", "draft.tmp"), "draft");
         var ben = _env.RegisterProfile("ben");
         TestEnvironment.WriteFile(Path.Combine(ben.ProfilePath, "Documents", "b.txt"), "ben");
         w.Get<List<string>>("_additionalFolders").Add(Path.GetDirectoryName(TestEnvironment.WriteFile(Path.Combine(_env.Root, "Projects", "plan.md"), "plan"))!);
         w.Get<List<string>>("_excludedFilePatterns").Add("*.tmp");
-        await w.Action("refreshProfiles");
-        await w.Select("selectSource", ana.ProfilePath);
+        var ana = await ScannedSource(w, "ana");
+        TestEnvironment.WriteFile(Path.Combine(ana.ProfilePath, "Documents", "draft.tmp"), "draft");
         await w.Action("scan");
         long Files() => w.State().GetProperty("readiness").GetProperty("files").GetInt64();
         Assert.Equal(3, Files());
@@ -294,10 +292,8 @@ public sealed class PageTests : IDisposable
     [Fact]
     public void TemplatesAreAppliedAndSavedWhileTheActionShowsAsBusy() => OnUi(async w =>
     {
-        var ana = WithFiles(_env.RegisterProfile("ana"));
+        var ana = await ScannedSource(w, "ana");
         TestEnvironment.WriteFile(Path.Combine(ana.ProfilePath, "Documents", "draft.tmp"), "draft");
-        await w.Action("refreshProfiles");
-        await w.Select("selectSource", ana.ProfilePath);
         await w.Action("scan");
         // Readiness follows the exclusions a template sets: Recommended leaves *.tmp behind.
         await w.Post("{\"action\":\"applyTemplate\",\"name\":\"Recommended\"}");

@@ -13,7 +13,6 @@ public sealed class TestEnvironment : IDisposable
 {
     private const string ProfileList = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList";
     private readonly List<string> _sids = [];
-    private readonly object? _previousUsersFolder;
     private RelayServer? _relay;
     private static readonly Random Numbers = new();
 
@@ -27,9 +26,8 @@ public sealed class TestEnvironment : IDisposable
         // a registry of its own, so a key that a killed run left behind is never seen.
         var registry = Path.Combine(Path.GetTempPath(), "zenlanex-tests", "registry-" + Guid.NewGuid().ToString("N"));
         Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", registry);
-        EventHandler remove = (_, _) => { try { Directory.Delete(registry, true); } catch { } };
-        AppDomain.CurrentDomain.DomainUnload += remove;
-        AppDomain.CurrentDomain.ProcessExit += remove;
+        // xunit runs the tests in an AppDomain of their own, unloaded when they end.
+        AppDomain.CurrentDomain.DomainUnload += (_, _) => { try { Directory.Delete(registry, true); } catch { } };
         var bin = Path.Combine(RepoRoot, "stubs", "bin");
         var path = Environment.GetEnvironmentVariable("PATH") ?? "";
         if (!path.Split(Path.PathSeparator).Contains(bin)) Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path);
@@ -40,7 +38,6 @@ public sealed class TestEnvironment : IDisposable
         Directory.CreateDirectory(UsersFolder);
         Environment.SetEnvironmentVariable("ZENLANEX_POWERSHELL_LOG", Path.Combine(Root, "powershell.log"));
         using var list = Registry.LocalMachine.CreateSubKey(ProfileList);
-        _previousUsersFolder = list.GetValue("ProfilesDirectory");
         list.SetValue("ProfilesDirectory", UsersFolder);
     }
 
@@ -84,7 +81,7 @@ public sealed class TestEnvironment : IDisposable
         using (var list = Registry.LocalMachine.CreateSubKey(ProfileList))
         {
             foreach (var sid in _sids) list.DeleteSubKeyTree(sid, false);
-            if (_previousUsersFolder != null) list.SetValue("ProfilesDirectory", _previousUsersFolder); else list.DeleteValue("ProfilesDirectory", false);
+            list.DeleteValue("ProfilesDirectory", false);
         }
         try { Directory.Delete(Root, true); } catch { }
     }
