@@ -11,7 +11,6 @@ public sealed class MachineInventory
     public string Profile { get; set; } = "";
     public string ProfileSid { get; set; } = "";
     public bool ProfileAssigned { get; set; }
-    public DateTime CreatedUtc { get; set; } = DateTime.UtcNow;
     public List<FolderInventory> Folders { get; set; } = [];
     public List<string> Applications { get; set; } = [];
     public List<string> Printers { get; set; } = [];

@@ -10,8 +10,6 @@ namespace ZenlaNex.Relay;
 
 public sealed partial class RelayServer : IDisposable
 {
-    // Room for a 1 MiB plaintext chunk plus nonce and tag, with margin.
-    private const int MaxBody = 4 * 1024 * 1024;
     private static readonly RandomNumberGenerator Rng = RandomNumberGenerator.Create();
     private readonly HttpListener _listener = new();
     private readonly string _basePath;
@@ -95,15 +93,8 @@ public sealed partial class RelayServer : IDisposable
 
     private static async Task<byte[]> ReadBodyAsync(HttpListenerRequest req)
     {
-        if (req.ContentLength64 > MaxBody) throw new RelayError(413, "request body too large");
         using var ms = new MemoryStream();
-        var buf = new byte[81920];
-        int n;
-        while ((n = await req.InputStream.ReadAsync(buf, 0, buf.Length)) > 0)
-        {
-            if (ms.Length + n > MaxBody) throw new RelayError(413, "request body too large");
-            ms.Write(buf, 0, n);
-        }
+        await req.InputStream.CopyToAsync(ms);
         return ms.ToArray();
     }
 
@@ -160,15 +151,6 @@ public sealed partial class RelayServer : IDisposable
         => int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out var i) ? i : throw new RelayError(400, "chunk index must be an integer");
 
     private static string RandomToken() { var bytes = new byte[32]; Rng.GetBytes(bytes); return string.Concat(bytes.Select(b => b.ToString("x2"))); }
-
-    /// <summary>Length-constant comparison, so token checks do not leak where they differ.</summary>
-    private static bool SameToken(string? given, string? expected)
-    {
-        if (given == null || expected == null || given.Length != expected.Length) return false;
-        var diff = 0;
-        for (var i = 0; i < given.Length; i++) diff |= given[i] ^ expected[i];
-        return diff == 0;
-    }
 
     private sealed class RelayError(int status, string message) : Exception(message)
     {

@@ -1,6 +1,5 @@
 // Stand-in for the maker's relay, licence and entitlement service: in-memory pairing sessions and
 // chunked relay transfers (session, join, details, meta, chunks, complete, delete); not the real service.
-using System.Text;
 using System.Text.Json;
 
 namespace ZenlaNex.Relay;
@@ -32,8 +31,6 @@ public sealed partial class RelayServer
         var key = Required(body, "destinationPublicKey");
         lock (_gate)
         {
-            // Expired sessions are dropped here so memory stays bounded.
-            foreach (var old in _sessions.Values.Where(s => s.Expires < DateTime.UtcNow).Select(s => s.Code).ToList()) _sessions.Remove(old);
             string code;
             do code = RandomCode(); while (_sessions.ContainsKey(code));
             var session = new Session { Code = code, DestinationToken = RandomToken(), DestinationKey = key, Expires = DateTime.UtcNow + SessionLife };
@@ -135,7 +132,7 @@ public sealed partial class RelayServer
     private Session Authorize(string code, string? token, bool destination)
     {
         var s = Find(code);
-        if (!SameToken(token, destination ? s.DestinationToken : s.SourceToken)) throw new RelayError(403, "missing or wrong session token");
+        if (token == null || token != (destination ? s.DestinationToken : s.SourceToken)) throw new RelayError(403, "missing or wrong session token");
         return s;
     }
 
@@ -144,15 +141,8 @@ public sealed partial class RelayServer
 
     private static string RandomCode()
     {
-        // Rejection sampling keeps every letter equally likely.
-        var limit = 256 - 256 % CodeAlphabet.Length;
-        var sb = new StringBuilder();
-        var one = new byte[1];
-        while (sb.Length < 8)
-        {
-            Rng.GetBytes(one);
-            if (one[0] < limit) sb.Append(CodeAlphabet[one[0] % CodeAlphabet.Length]);
-        }
-        return sb.ToString();
+        var bytes = new byte[8];
+        Rng.GetBytes(bytes);
+        return string.Concat(bytes.Select(b => CodeAlphabet[b % CodeAlphabet.Length]));
     }
 }

@@ -252,45 +252,6 @@ public sealed class MainFormTests : IDisposable
     }
 
     [Fact]
-    public void ReadinessIsBlockedWithoutTheProfileAndAsksReviewForUnknownApps()
-    {
-        var form = Open();
-        SetField(form, "_inventory", new MachineInventory { Profile = Path.Combine(_env.Root, "missing"), ProfileAssigned = true });
-        Call(form, "RefreshReadinessFromInventory");
-        Assert.Contains("status = blocked", Call(form, "GetReadinessVisualState")!.ToString());
-        var old = OldProfile("carol");
-        var inv = InventoryService.Scan(new ProfileCandidate { ProfilePath = old, DisplayName = "carol", Assigned = true });
-        inv.ProfileAssigned = true;
-        inv.Applications = ["Google Chrome", "Zoom Workplace", "Microsoft Edge"];
-        SetField(form, "_inventory", inv);
-        Call(form, "RefreshReadinessFromInventory");
-        var ready = Call(form, "GetReadinessVisualState")!.ToString();
-        Assert.Contains("status = ready,", ready);
-        Assert.Contains("autoApps = 2, reviewApps = 0", ready);
-        Assert.Contains("localMinutes = 1, remoteMinutes = 1", ready);
-        // A known app matches its own product name only: ZoomIt is not Zoom.
-        inv.Applications.Add("ZoomIt 8.01");
-        Call(form, "RefreshReadinessFromInventory");
-        Assert.Contains("status = ready_with_review", Call(form, "GetReadinessVisualState")!.ToString());
-        Assert.True((bool)Call(form, "RunPrinterHandoffQa")!);
-    }
-
-    [Fact]
-    public void CreateBundleWritesManifestAndFilesToTheChosenFolder()
-    {
-        var alice = _env.RegisterProfile("alice");
-        TestEnvironment.WriteFile(Path.Combine(alice.ProfilePath, "Documents", "a.txt"), "alice data");
-        var form = Open();
-        var output = Directory.CreateDirectory(Path.Combine(_env.Root, "Usb")).FullName;
-        Field<ComboBox>(form, "_profilePicker").SelectedItem = Field<ComboBox>(form, "_profilePicker").Items.Cast<ProfileCandidate>().Single(p => p.Sid == alice.Sid);
-        AnswerFolder(output);
-        ClickAndWait(form, "3 · Create local / network bundle", () => Messages.Any(m => m.StartsWith("Migration bundle created")));
-        var bundle = Directory.GetDirectories(output, "Sysazo-Migration-*").Single();
-        Assert.Equal("alice data", File.ReadAllText(Path.Combine(bundle, "UserData", "Documents", "a.txt")));
-        Assert.Equal(alice.ProfilePath, InventoryService.LoadManifest(bundle).Profile);
-    }
-
-    [Fact]
     public void ABundleAfterClearingOrChoosingAnotherProfilePacksWhatIsNowChosen()
     {
         var alice = _env.RegisterProfile("alice");

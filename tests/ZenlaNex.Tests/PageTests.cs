@@ -223,6 +223,10 @@ public sealed class PageTests : IDisposable
         r = w.State().GetProperty("readiness");
         Assert.Equal("blocked", r.GetProperty("status").GetString());
         Assert.Contains("No user folders", r.GetProperty("summary").GetString());
+
+        w.Set("_inventory", new MachineInventory { Profile = Path.Combine(_env.Root, "missing"), ProfileAssigned = true });
+        await w.Action("readiness");
+        Assert.StartsWith("The source profile folder was not found", w.State().GetProperty("readiness").GetProperty("summary").GetString());
     });
 
     [Fact]
@@ -402,22 +406,24 @@ public sealed class PageTests : IDisposable
     [Fact]
     public void SupportedAppsAreInstalledByTheirWingetIdAndTheResultGoesIntoThePlan() => OnUi(async w =>
     {
-        const string uninstall = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\ZenlaNexPageTest7Zip";
-        using (var key = Registry.LocalMachine.CreateSubKey(uninstall)) key.SetValue("DisplayName", "7-Zip 23.01");
+        const string uninstall = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\ZenlaNexPageTest";
+        // A known app matches its own product name only: ZoomIt is not Zoom.
+        foreach (var app in new[] { "7-Zip 23.01", "ZoomIt 8.01" })
+            using (var key = Registry.LocalMachine.CreateSubKey(uninstall + app)) key.SetValue("DisplayName", app);
         var log = Path.Combine(_env.Root, "winget.log");
         Environment.SetEnvironmentVariable("ZENLANEX_WINGET_LOG", log);
         try
         {
             await ScannedSource(w, "ana");
-            JsonElement App() => w.State().GetProperty("readiness").GetProperty("applications").EnumerateArray().Single(a => a.GetProperty("name").GetString() == "7-Zip 23.01");
-            Assert.Equal("auto", App().GetProperty("status").GetString());
+            JsonElement App(string name = "7-Zip 23.01") => w.State().GetProperty("readiness").GetProperty("applications").EnumerateArray().Single(a => a.GetProperty("name").GetString() == name);
+            Assert.Equal(("auto", "review"), (App().GetProperty("status").GetString(), App("ZoomIt 8.01").GetProperty("status").GetString()));
             await w.Action("rehydrateApps");
             Assert.Contains("install --id 7zip.7zip --exact", File.ReadAllText(log));
             Assert.Equal("system", App().GetProperty("status").GetString());
         }
         finally
         {
-            Registry.LocalMachine.DeleteSubKeyTree(uninstall, false);
+            foreach (var app in new[] { "7-Zip 23.01", "ZoomIt 8.01" }) Registry.LocalMachine.DeleteSubKeyTree(uninstall + app, false);
             Environment.SetEnvironmentVariable("ZENLANEX_WINGET_LOG", null);
         }
     });
