@@ -408,7 +408,8 @@ public sealed class PageTests : IDisposable
     {
         const string uninstall = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\ZenlaNexPageTest";
         // A known app matches its own product name only: ZoomIt is not Zoom.
-        foreach (var app in new[] { "7-Zip 23.01", "ZoomIt 8.01" })
+        string[] apps = ["7-Zip 23.01", "ZoomIt 8.01"];
+        foreach (var app in apps)
             using (var key = Registry.LocalMachine.CreateSubKey(uninstall + app)) key.SetValue("DisplayName", app);
         var log = Path.Combine(_env.Root, "winget.log");
         Environment.SetEnvironmentVariable("ZENLANEX_WINGET_LOG", log);
@@ -423,7 +424,7 @@ public sealed class PageTests : IDisposable
         }
         finally
         {
-            foreach (var app in new[] { "7-Zip 23.01", "ZoomIt 8.01" }) Registry.LocalMachine.DeleteSubKeyTree(uninstall + app, false);
+            foreach (var app in apps) Registry.LocalMachine.DeleteSubKeyTree(uninstall + app, false);
             Environment.SetEnvironmentVariable("ZENLANEX_WINGET_LOG", null);
         }
     });
