@@ -375,20 +375,9 @@ public sealed class MainFormTests : IDisposable
     [Fact]
     public void AboutOpensTheProductPage()
     {
-        // Mono opens a URL with xdg-open from PATH; this one records what it was given.
-        var bin = Directory.CreateDirectory(Path.Combine(_env.Root, "bin")).FullName;
-        var log = Path.Combine(_env.Root, "opened.txt");
-        File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$@\" >> '{log}'\n");
-        Process.Start("chmod", "+x " + Path.Combine(bin, "xdg-open"))!.WaitForExit();
-        var path = Environment.GetEnvironmentVariable("PATH");
-        Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path);
-        try
-        {
-            var form = Open();
-            ClickAndWait(form, "Open product page", () => File.Exists(log));
-            Assert.Equal("https://melnerix.ai/products/zenlanex/", File.ReadAllText(log).Trim());
-        }
-        finally { Environment.SetEnvironmentVariable("PATH", path); }
+        var form = Open();
+        ClickAndWait(form, "Open product page", () => File.Exists(_env.BrowserLog));
+        Assert.EndsWith("xdg-open https://melnerix.ai/products/zenlanex/", File.ReadAllText(_env.BrowserLog).Trim());
     }
 
     [Fact]

@@ -365,7 +365,7 @@ public sealed class PageTests : IDisposable
     });
 
     [Fact]
-    public void APasswordExportIsEncryptedWithThePairingKeyAndAnEmptyOneIsRefused() => OnUi(async w =>
+    public void APasswordExportIsEncryptedWithThePairingKeyImportedOnTheNewPcAndAnEmptyOneIsRefused() => OnUi(async w =>
     {
         var ana = await ScannedSource(w, "ana");
         var key = Enumerable.Range(1, 32).Select(i => (byte)i).ToArray();
@@ -390,6 +390,17 @@ public sealed class PageTests : IDisposable
         await w.Action("attachEdgePasswords");
         Assert.Contains(w.Dialogs, d => d.Contains("The chosen file is empty"));
         Assert.Equal(1, w.State().GetProperty("passwordExports").GetArrayLength());
+
+        // The new PC holds the same pairing key and finds the export in the restored profile.
+        w.Set("_destinationSharedKey", key);
+        await w.Select("selectTarget", ana.ProfilePath);
+        string shown = "";
+        string? decrypted = null;
+        w.Answer = d => { shown = w.Dialogs.Last().Split('\n')[2]; decrypted = File.ReadAllText(shown); Window.Click(d, "OK"); };
+        await w.Action("importChromePasswords");
+        Assert.Equal((File.ReadAllText(csv), "Chrome passwords.csv", false), (decrypted, Path.GetFileName(shown), File.Exists(shown)));
+        Assert.EndsWith("chrome.exe chrome://password-manager/settings", File.ReadAllText(_env.BrowserLog).Trim());
+        Assert.Equal("Chrome passwords handed to Chrome for import.", w.State().GetProperty("destStatus").GetString());
     });
 
     [Fact]

@@ -37,11 +37,13 @@ public sealed class TestEnvironment : IDisposable
     {
         Directory.CreateDirectory(UsersFolder);
         Environment.SetEnvironmentVariable("ZENLANEX_POWERSHELL_LOG", Path.Combine(Root, "powershell.log"));
+        Environment.SetEnvironmentVariable("ZENLANEX_BROWSER_LOG", BrowserLog);
         using var list = Registry.LocalMachine.CreateSubKey(ProfileList);
         list.SetValue("ProfilesDirectory", UsersFolder);
     }
 
     public string PowerShellLog => Path.Combine(Root, "powershell.log");
+    public string BrowserLog => Path.Combine(Root, "browser.log");
 
     /// <summary>Registers a profile folder under the users folder, as Windows does at first sign-in.</summary>
     public ProfileCandidate RegisterProfile(string name)
