@@ -284,7 +284,7 @@ public static class AutomationRunner
                 // with a SID, because registry settings are written into that account.
                 var destination = InventoryService.GetProfiles().FirstOrDefault(p =>
                     p.Assigned && !string.IsNullOrWhiteSpace(p.Sid) &&
-                    p.ProfilePath.Equals(Path.GetFullPath(targetProfile), StringComparison.OrdinalIgnoreCase));
+                    p.ProfilePath.Equals(Path.GetFullPath(targetProfile).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar), StringComparison.OrdinalIgnoreCase));
                 if (destination == null)
                 {
                     throw new InvalidOperationException($"Destination profile {targetProfile} is not registered to a Windows sign-in account.");
@@ -320,7 +320,7 @@ public static class AutomationRunner
                 }
                 var destination = InventoryService.GetProfiles().FirstOrDefault(p =>
                     p.Assigned && !string.IsNullOrWhiteSpace(p.Sid) &&
-                    p.ProfilePath.Equals(Path.GetFullPath(targetProfile), StringComparison.OrdinalIgnoreCase));
+                    p.ProfilePath.Equals(Path.GetFullPath(targetProfile).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar), StringComparison.OrdinalIgnoreCase));
                 if (destination == null)
                 {
                     throw new InvalidOperationException($"Destination profile {targetProfile} is not registered to a Windows sign-in account.");

@@ -12,10 +12,11 @@ public static class DestinationProfileGuard
     {
         var fullTarget = Path.GetFullPath(targetProfile);
         var sourceName = SourceProfileName(manifest);
-        // Profile paths are compared case-insensitively after full-path normalisation, so a
-        // relative or differently cased target still finds its registered profile.
+        // Profile paths are compared case-insensitively after full-path normalisation, and the
+        // target without a trailing separator, so a relative, differently cased or slash-ended
+        // target still finds its registered profile.
         var destination = InventoryService.GetProfiles()
-            .FirstOrDefault(p => p.ProfilePath.Equals(fullTarget, StringComparison.OrdinalIgnoreCase));
+            .FirstOrDefault(p => p.ProfilePath.Equals(fullTarget.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar), StringComparison.OrdinalIgnoreCase));
 
         // An unregistered folder is reported with Assigned and SourceMatches false, but Exists
         // still reflects the disk so callers can tell a stray folder from a missing one.

@@ -190,8 +190,9 @@ namespace ZenlaNex
             {
                 // Bumping the generation makes any poll loop from an earlier session fail its
                 // generation check on its next round and exit. This keeps a single loop refreshing
-                // status for the current code.
-                _destinationPollGeneration++;
+                // status for the current code. It is captured here, before the relay is asked, so
+                // the loop belongs to this call's session.
+                int generation=++_destinationPollGeneration;
                 // The previous session's key pair is disposed before it is replaced, so keys are
                 // never carried from one pairing code into the next.
                 _destinationCrypto?.Dispose();
@@ -214,12 +215,12 @@ namespace ZenlaNex
                 _destProgress.Value = 0; _destStatus.Text="Creating secure migration session…";
                 // Only the public half of the new key pair is sent to the relay.
                 var session= await _api.CreateSessionAsync(_destinationCrypto.PublicKey);
+                // A newer Create migration started while this one waited: its session and key pair
+                // are the current ones, so this code is never shown.
+                if(generation!=_destinationPollGeneration) return;
                 // The code is shown to the technician for entry on the old PC. The token is kept
                 // in memory for later calls on this session.
                 _destinationCode=session.Code; _destinationToken=session.Token; _destCode.Text=session.Code; _destCode.ForeColor=Accent; _destStatus.Text="Waiting for the old PC to enter this code…";
-                // The generation is captured after the session is created, so this loop belongs to
-                // this session. A later call to CreateSessionAsync ends it.
-                int generation=_destinationPollGeneration;
                 // This call is not awaited. CreateSessionAsync returns while polling keeps running
                 // on the UI context, and exceptions thrown inside the loop are not caught by the
                 // try block here.

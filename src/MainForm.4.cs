@@ -405,6 +405,12 @@ public sealed partial class MainForm : Form
             ExcludedFilePatterns = _excludedFilePatterns.ToList(),
         };
         var all = MigrationTemplates();
+        // A built-in name is refused: built-ins are recreated in code and never written.
+        if (new[] { "Recommended", "Safer / fewer changes", "Files only" }.Contains(custom.Name, StringComparer.OrdinalIgnoreCase))
+        {
+            MessageBox.Show($"{custom.Name} is a built-in migration template. Choose another name.", "ZenlaNex");
+            return;
+        }
         // A saved preset with the same name is replaced, but built-in names are never removed from
         // the list.
         all.RemoveAll(x => x.Name.Equals(custom.Name, StringComparison.OrdinalIgnoreCase) && !x.Name.Equals("Recommended", StringComparison.OrdinalIgnoreCase) && !x.Name.Equals("Safer / fewer changes", StringComparison.OrdinalIgnoreCase) && !x.Name.Equals("Files only", StringComparison.OrdinalIgnoreCase));

@@ -106,7 +106,7 @@ Get-CimInstance Win32_Printer | ForEach-Object {
   elseif($hostAddress){$kind='tcpip'}
   elseif($port -like 'USB*'){$kind='usb'}
   elseif($port -like 'WSD*'){$kind='wsd'}
-  [pscustomobject]@{
+  $items+=[pscustomobject]@{
     name=$name
     driverName=[string]$_.DriverName
     portName=$port

@@ -326,8 +326,9 @@ and Windows Credential Manager secrets are not intentionally extracted.
         var excludeFiles = (excludedFilePatterns ?? Array.Empty<string>()).Where(f => !string.IsNullOrWhiteSpace(f)).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
         if (excludeFiles.Length > 0) { psi.ArgumentList.Add("/XF"); foreach (var f in excludeFiles) psi.ArgumentList.Add(f); }
         using var p = Process.Start(psi) ?? throw new InvalidOperationException("Could not start Robocopy.");
-        // Output is redirected but never read. A very large robocopy log could fill the pipe and
-        // stall the process, which /NFL, /NDL and /NP reduce.
+        // Output is redirected and drained unread, so a long log of errors and retries cannot
+        // fill the pipe and stall robocopy; /NFL, /NDL and /NP keep it short.
+        p.BeginOutputReadLine(); p.BeginErrorReadLine();
         await p.WaitForExitAsync();
         return p.ExitCode;
     }

@@ -64,12 +64,12 @@ public static class NetworkDriveHandoff
         RegistryHandoffDocument? document;
         try
         {
-            // An unreadable or malformed bundle is treated the same as one with no mappings.
+            // An unreadable or malformed settings file is an error, not a bundle with no mappings.
             document = JsonSerializer.Deserialize<RegistryHandoffDocument>(File.ReadAllText(path), new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
         }
-        catch
+        catch (Exception ex)
         {
-            return new();
+            throw new InvalidDataException("The bundle's mapped-drive settings could not be read: " + ex.Message, ex);
         }
         if (document is null || document.Settings.Count == 0)
             return new();

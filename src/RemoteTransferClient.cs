@@ -46,10 +46,11 @@ public static class RemoteTransferClient
                 Span<byte> clear = plain.AsSpan(0, read);
                 byte[] ciphertext = new byte[read];
                 // A fresh random nonce per chunk means no nonce is reused under this key; all
-                // chunks share one AesGcm instance and key.
+                // chunks share one AesGcm instance and key. The chunk's index and the chunk count
+                // are authenticated with it, so a chunk moved, repeated or dropped fails to decrypt.
                 byte[] nonce = RandomNumberGenerator.GetBytes(NonceSize);
                 byte[] tag = new byte[TagSize];
-                aes.Encrypt(nonce, clear, ciphertext, tag);
+                aes.Encrypt(nonce, clear, ciphertext, tag, ChunkPosition(index, chunks));
                 // Wire layout of every chunk is nonce (12 bytes), then tag (16 bytes), then
                 // ciphertext; the download side slices payloads at these same offsets.
                 byte[] payload = new byte[NonceSize + TagSize + ciphertext.Length];
@@ -114,15 +115,15 @@ public static class RemoteTransferClient
                 for (int index = 0; index < details.Transfer_Chunks; index++)
                 {
                     byte[] payload = await api.DownloadChunkAsync(code, destinationToken, index);
-                    // Anything shorter than nonce plus tag cannot be a valid chunk; a tampered or
-                    // wrong-key chunk makes Decrypt throw instead of writing bad data.
+                    // Anything shorter than nonce plus tag cannot be a valid chunk; a tampered,
+                    // wrong-key or misplaced chunk makes Decrypt throw instead of writing bad data.
                     if (payload.Length < NonceSize + TagSize)
                         throw new InvalidDataException($"Encrypted chunk {index} is invalid.");
                     Span<byte> nonce = payload.AsSpan(0, NonceSize);
                     Span<byte> tag = payload.AsSpan(NonceSize, TagSize);
                     Span<byte> ciphertext = payload.AsSpan(NonceSize + TagSize);
                     byte[] clear = new byte[ciphertext.Length];
-                    aes.Decrypt(nonce, ciphertext, tag, clear);
+                    aes.Decrypt(nonce, ciphertext, tag, clear, ChunkPosition(index, details.Transfer_Chunks));
                     await output.WriteAsync(clear);
                     progress?.Invoke($"Receiving encrypted chunk {index + 1:N0} / {details.Transfer_Chunks:N0}", (int)Math.Round((index + 1) * 100.0 / details.Transfer_Chunks));
                 }
@@ -144,6 +145,9 @@ public static class RemoteTransferClient
             try { if (File.Exists(tempZip)) File.Delete(tempZip); } catch { }
         }
     }
+
+    // The associated data of a chunk: its index and the chunk count, as "index/count".
+    private static byte[] ChunkPosition(int index, int chunks) => System.Text.Encoding.ASCII.GetBytes($"{index}/{chunks}");
 
     // Sysazo-generated packages contain only ordinary relative paths, but
     // explicit validation keeps the destination secure.

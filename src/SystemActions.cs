@@ -138,9 +138,9 @@ public static class SystemActions
     {
         // -EncodedCommand takes Base64 of UTF-16LE text, which avoids quoting the whole script on
         // the command line.
-        string encoded = Convert.ToBase64String(System.Text.Encoding.Unicode.GetBytes(command));
+        string encoded = Convert.ToBase64String(System.Text.Encoding.Unicode.GetBytes(command + "; Read-Host 'Press Enter to close this window'"));
         // The runas verb needs UseShellExecute, which is why output is not captured; the window
-        // stays visible for prompts and messages.
+        // stays visible for prompts and messages, until Enter is pressed at the end.
         var psi = new ProcessStartInfo
         {
             FileName = "powershell.exe",

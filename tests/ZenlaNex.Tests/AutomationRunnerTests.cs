@@ -249,6 +249,17 @@ public sealed class AutomationRunnerTests : IDisposable
 
         Assert.Equal(1, Run("--restore", bundle).Exit);
         Assert.Equal((0, 0), (relay.Used(id), relay.Reserved(id)));
+
+        // A thousand folders that each fail to copy fill robocopy's output; the copy still ends.
+        File.Delete(Path.Combine(target.ProfilePath, "Documents"));
+        for (var i = 0; i < 1000; i++)
+        {
+            Directory.CreateDirectory(Path.Combine(bundle, "UserData", "Documents", "folder" + i));
+            TestEnvironment.WriteFile(Path.Combine(target.ProfilePath, "Documents", "folder" + i), "not a folder");
+        }
+        var restore = Task.Run(() => Run("--restore", bundle).Exit);
+        Assert.True(restore.Wait(TimeSpan.FromMinutes(2)), "The restore did not end.");
+        Assert.Equal((1, 0, 0), (restore.Result, relay.Used(id), relay.Reserved(id)));
     }
 
     [Fact]
