@@ -58,12 +58,12 @@ public static class AutomationRunner
             // Repeated options collect every occurrence. For example, "--additional A --additional
             // B" gives [A, B].
             var additional = Values(args, "--additional").ToList();
-            var folderOverrides = Values(args, "--exclude-folder").ToList();
-            var fileOverrides = Values(args, "--exclude").ToList();
+            var excludedFolders = Values(args, "--exclude-folder").ToList();
+            var excludedFilePatterns = Values(args, "--exclude").ToList();
 
             if (TryValue(args, "--inventory", out var inventoryPath))
             {
-                var inventory = InventoryService.Scan(profile, additional, folderOverrides, fileOverrides);
+                var inventory = InventoryService.Scan(profile, additional, excludedFolders, excludedFilePatterns);
                 EnsureParent(inventoryPath);
                 File.WriteAllText(inventoryPath, JsonSerializer.Serialize(inventory, JsonOptions()));
                 Log($"Inventory complete: {inventory.Profile} -> {inventoryPath}");
@@ -74,7 +74,7 @@ public static class AutomationRunner
                 // The bundle folder is created before scanning, so a failed scan can still leave
                 // an empty directory behind.
                 Directory.CreateDirectory(bundlePath);
-                var inventory = InventoryService.Scan(profile, additional, folderOverrides, fileOverrides);
+                var inventory = InventoryService.Scan(profile, additional, excludedFolders, excludedFilePatterns);
                 var output = MigrationEngine.CreateBundleAsync(inventory, bundlePath, Log).GetAwaiter().GetResult();
                 Log($"Bundle complete: {output}");
                 WriteResult(args, new { ok = true, action = "bundle", bundle = output,

@@ -253,8 +253,8 @@ public static class HandoffVerifier
         {
             // The group is found by its well-known SID because the name "Users" is localised on
             // non-English Windows.
-            var userSid = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
-            var groupAccount = (NTAccount)userSid.Translate(typeof(NTAccount));
+            var usersGroupSid = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
+            var groupAccount = (NTAccount)usersGroupSid.Translate(typeof(NTAccount));
             groupName = groupAccount.Value.Contains('\\')
                 ? groupAccount.Value.Split('\\')[^1]
                 : groupAccount.Value;

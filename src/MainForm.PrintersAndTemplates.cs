@@ -420,8 +420,8 @@ public sealed partial class MainForm : Form
         {
             // Only non-built-in presets are written, because the built-ins are recreated in code
             // on every load.
-            var custom_only = all.Where(x => !x.Name.Equals("Recommended", StringComparison.OrdinalIgnoreCase) && !x.Name.Equals("Safer / fewer changes", StringComparison.OrdinalIgnoreCase) && !x.Name.Equals("Files only", StringComparison.OrdinalIgnoreCase)).ToList();
-            File.WriteAllText(TemplateStorePath(), JsonSerializer.Serialize(custom_only, new JsonSerializerOptions { WriteIndented = true }));
+            var customOnly = all.Where(x => !x.Name.Equals("Recommended", StringComparison.OrdinalIgnoreCase) && !x.Name.Equals("Safer / fewer changes", StringComparison.OrdinalIgnoreCase) && !x.Name.Equals("Files only", StringComparison.OrdinalIgnoreCase)).ToList();
+            File.WriteAllText(TemplateStorePath(), JsonSerializer.Serialize(customOnly, new JsonSerializerOptions { WriteIndented = true }));
             _sourceStatus.Text = $"Saved reusable migration template: {custom.Name}.";
         }
         catch (Exception ex)

@@ -27,15 +27,15 @@ public sealed partial class MainForm : Form
                 long bytes = _inventory.Folders.Sum(f => f.Bytes);
                 inventory = new { computer = _inventory.Computer, profile = _inventory.Profile, files, bytesText = InventoryService.SizeText(bytes), apps = _inventory.Applications.Count, printers = _inventory.Printers.Count, drives = _inventory.NetworkDrives.Count };
             }
-            var destinationName = "";
+            var sourceUsername = "";
             if (_profilePicker.SelectedItem is ProfileCandidate candidate)
             {
-                // The destination name prefers the account name. When that is blank it falls back
+                // The source user name prefers the account name. When that is blank it falls back
                 // to the last folder of the profile path. Trailing separators are trimmed first,
                 // because Path.GetFileName of "C:\Users\ana\" returns an empty string, while
                 // "C:\Users\ana" gives "ana".
-                destinationName = DestinationProfileGuard.AccountName(candidate).Trim();
-                if (string.IsNullOrWhiteSpace(destinationName)) destinationName = Path.GetFileName(candidate.ProfilePath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
+                sourceUsername = DestinationProfileGuard.AccountName(candidate).Trim();
+                if (string.IsNullOrWhiteSpace(sourceUsername)) sourceUsername = Path.GetFileName(candidate.ProfilePath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
             }
             // An empty expected profile means no restore manifest is loaded yet.
             var sourceName = _lastRestoreManifest == null ? "" : SourceProfileName(_lastRestoreManifest);
@@ -47,7 +47,7 @@ public sealed partial class MainForm : Form
                 selectedSource = _profilePicker.SelectedIndex, selectedTarget = _targetProfilePicker.SelectedIndex,
                 targetOverride = _visualTargetOverride,
                 sourceCode = _sourceCode.Text, destCode = _destinationCode,
-                selectedSourceUsername = destinationName, sourceUserFromPackage = sourceName, destinationMatchesSource = guardMatches,
+                selectedSourceUsername = sourceUsername, sourceUserFromPackage = sourceName, destinationMatchesSource = guardMatches,
                 sourceStatus = _sourceStatus.Text, destStatus = _destStatus.Text,
                 sourceProgress = _sourceProgress.Value, destProgress = _destProgress.Value,
                 sendRemoteEnabled = _sendRemoteButton.Enabled, receiveRemoteEnabled = _receiveRemoteButton.Enabled,
@@ -192,9 +192,9 @@ public sealed partial class MainForm : Form
         public List<string> ExcludedFilePatterns { get; set; } = new();
     }
 
-    private async void SendButton_Click(object? _, EventArgs __) => await ReceiveRemoteAsync();
+    private async void ReceiveRemoteButton_Click(object? _, EventArgs __) => await ReceiveRemoteAsync();
     private async void RestoreReceivedButton_Click(object? _, EventArgs __) => await RestoreLastReceivedAsync();
-    private async void ExportButton_Click(object? _, EventArgs __) => await SendRemoteAsync();
+    private async void SendRemoteButton_Click(object? _, EventArgs __) => await SendRemoteAsync();
 
     private async void MainForm_Load(object? _, EventArgs __)
     {
