@@ -531,7 +531,7 @@ public static class AutomationRunner
         var bundle = Path.Combine(root, "NetworkHandoffLogic");
         var regDir = Path.Combine(bundle, "RegistryHandoff");
         Directory.CreateDirectory(regDir);
-        var document = System.Text.Json.JsonSerializer.Serialize(new RegistryHandoffDocument
+        var document = JsonSerializer.Serialize(new RegistryHandoffDocument
         {
             SourceSid = "S-1-5-21-SELFTEST",
             SourceProfile = @"C:\Users\SelfTest",

@@ -124,8 +124,7 @@ public static class HandoffVerifier
         {
             try
             {
-                var accountSid = new SecurityIdentifier(result.Sid);
-                result.ResolvedAccount = ((NTAccount)accountSid.Translate(typeof(NTAccount))).Value;
+                result.ResolvedAccount = new SecurityIdentifier(result.Sid).Translate(typeof(NTAccount)).Value;
             }
             catch
             {
@@ -134,9 +133,8 @@ public static class HandoffVerifier
                 result.ResolvedAccount = result.DestinationName;
             }
 
-            var accountName = result.DestinationName;
             // The local user table is looked up by the short destination name, not by SID.
-            if (TryGetLocalUser(accountName, out var enabled, out var lastLogon))
+            if (TryGetLocalUser(result.DestinationName, out var enabled, out var lastLogon))
             {
                 result.IsLocalAccount = true;
                 result.AccountEnabled = enabled;
@@ -145,7 +143,7 @@ public static class HandoffVerifier
                 // local accounts.
                 result.FirstSignInVerified = lastLogon.HasValue;
                 result.DirectMemberOfUsers = IsMemberOfBuiltinUsers(result.Sid);
-                result.ExplicitlyHidden = IsExplicitlyHidden(accountName);
+                result.ExplicitlyHidden = IsExplicitlyHidden(result.DestinationName);
 
                 if (!result.AccountEnabled) result.Findings.Add("Local destination account is disabled.");
                 if (!result.DirectMemberOfUsers)
@@ -254,7 +252,7 @@ public static class HandoffVerifier
             // The group is found by its well-known SID because the name "Users" is localised on
             // non-English Windows.
             var usersGroupSid = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
-            var groupAccount = (NTAccount)usersGroupSid.Translate(typeof(NTAccount));
+            var groupAccount = usersGroupSid.Translate(typeof(NTAccount));
             groupName = groupAccount.Value.Contains('\\')
                 ? groupAccount.Value.Split('\\')[^1]
                 : groupAccount.Value;

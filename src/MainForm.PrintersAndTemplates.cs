@@ -215,7 +215,7 @@ public sealed partial class MainForm : Form
                     });
             return results;
         }
-        catch (System.ComponentModel.Win32Exception ex) when (ex.NativeErrorCode == 1223)
+        catch (Win32Exception ex) when (ex.NativeErrorCode == 1223)
         {
             return LoadPrinterPlan(planPath).Printers.Where(x => x.Kind.Equals(mode, StringComparison.OrdinalIgnoreCase))
                 .Select(x => new PrinterRestoreItem { Name = x.Name, Status = "needs_action", Message = "Windows administrator approval was canceled." }).ToList();

@@ -279,7 +279,7 @@ public static class RegistryHandoff
             if (!File.Exists(hive))
                 return null;
             // The writable mask adds write rights to the read rights.
-            int access = writable ? 0x0002001F : KeyRead;
+            int access = writable ? KeyRead | KeyWrite : KeyRead;
             // On failure the handle may still be allocated, so it is disposed before returning
             // null.
             if (RegLoadAppKey(hive, out var handle, access, 0, 0) != 0 || handle is null || handle.IsInvalid)

@@ -13,6 +13,7 @@ public static class RemoteTransferClient
     private const int PlainChunkSize = 1024 * 1024;
     private const int NonceSize = 12;
     private const int TagSize = 16;
+    private const int UploadAttempts = 5;
 
     public static async Task UploadBundleAsync(ApiClient api, string code, string sourceToken, byte[] key, string bundleDirectory, Action<string, int>? progress = null)
     {
@@ -78,7 +79,7 @@ public static class RemoteTransferClient
         Exception? last = null;
         // Up to 5 attempts with waits of 2, 4, 6 and 8 seconds between them (capped at 10); the
         // same payload bytes, nonce included, are resent each time.
-        for (int attempt = 1; attempt <= 5; attempt++)
+        for (int attempt = 1; attempt <= UploadAttempts; attempt++)
         {
             try
             {
@@ -88,16 +89,16 @@ public static class RemoteTransferClient
             catch (Exception ex)
             {
                 last = ex;
-                if (attempt >= 5)
+                if (attempt >= UploadAttempts)
                     break;
                 // Progress during a retry shows the chunks already done, e.g. chunk index 3 of 10
                 // reports 30%.
                 int percent = totalChunks > 0 ? (int)Math.Round(index * 100.0 / totalChunks) : 0;
-                progress?.Invoke($"Network interruption on chunk {index + 1:N0}; retry {attempt:N0}/{5 - 1:N0}…", percent);
+                progress?.Invoke($"Network interruption on chunk {index + 1:N0}; retry {attempt:N0}/{UploadAttempts - 1:N0}…", percent);
                 await Task.Delay(TimeSpan.FromSeconds(Math.Min(10, attempt * 2)));
             }
         }
-        throw new IOException($"Encrypted upload failed on chunk {index + 1:N0} after {5:N0} attempts.", last);
+        throw new IOException($"Encrypted upload failed on chunk {index + 1:N0} after {UploadAttempts:N0} attempts.", last);
     }
 
     public static async Task<string> DownloadBundleAsync(ApiClient api, string code, string destinationToken, byte[] key, SessionDetails details, string destinationRoot, Action<string, int>? progress = null)
@@ -166,10 +167,10 @@ public static class RemoteTransferClient
             if (Path.IsPathRooted(relative))
                 throw new InvalidDataException("Archive entry uses an absolute path: " + entry.FullName);
             // High 16 bits of ExternalAttributes hold Unix mode bits; file type 0xA000 marks a
-            // symbolic link. 0x400 in the low bits is the Windows reparse-point attribute.
-            int mode = (int)((entry.ExternalAttributes >> 16) & 0xF000);
+            // symbolic link. The low bits hold the Windows attributes, reparse point among them.
+            int mode = (entry.ExternalAttributes >> 16) & 0xF000;
             bool isLink = mode == 0xA000;
-            bool reparse = ((uint)entry.ExternalAttributes & 0x00000400u) != 0;
+            bool reparse = (entry.ExternalAttributes & (int)FileAttributes.ReparsePoint) != 0;
             if (isLink || reparse)
                 throw new InvalidDataException("Archive entry is a link/reparse point and was rejected: " + entry.FullName);
             // GetFullPath resolves ".." segments, so the containment check below sees the real
