@@ -1,15 +1,6 @@
 using System.ComponentModel;
 using System.Diagnostics;
-using System.IO.Compression;
-using System.Security.Cryptography;
 using System.Text.Json;
-using System.Security.Principal;
-using Microsoft.Web.WebView2.WinForms;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Win32;
-using System.Runtime.InteropServices;
-using System.Threading.Tasks;
-using Task = System.Threading.Tasks.Task;
 
 namespace ZenlaNex;
 

@@ -1,11 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.Drawing;
-using System.Drawing.Drawing2D;
-using System.IO;
-using System.Threading.Tasks;
-using System.Windows.Forms;
-
 namespace ZenlaNex
 {
     public sealed partial class MainForm : Form

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Microsoft.Web.WebView2.Core;
 
 namespace ZenlaNex;
 

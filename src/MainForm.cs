@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using WinForms = System.Windows.Forms;
 
 namespace ZenlaNex;

@@ -1,9 +1,4 @@
 using System.Diagnostics;
-using System.IO.Compression;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Text.Json;
-using Microsoft.Win32;
 
 namespace ZenlaNex;
 

@@ -1,6 +1,3 @@
-using System.Net.NetworkInformation;
-using System.Text.Json;
-
 namespace ZenlaNex;
 
 /// <summary>Mapped-drive/UNC access diagnostics.</summary>

@@ -1,8 +1,6 @@
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 
 namespace ZenlaNex;
 
