@@ -51,8 +51,8 @@ public sealed partial class MainForm : WinForms.Form
     private readonly WinForms.Label _handoffStatus;
     private readonly WinForms.Label _networkHandoffStatus;
     /// <summary>
-    /// Generation counter for destination polling. Presumably it is incremented when a new poll
-    /// starts so that an older loop can detect it is stale and stop instead of writing into the UI.
+    /// Generation counter for destination polling. It is incremented when a new poll starts, so
+    /// that an older loop can detect it is stale and stop instead of writing into the UI.
     /// </summary>
     private int _destinationPollGeneration;
     private readonly WinForms.TextBox _sourceCode;
